@@ -8,7 +8,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Net;
 using System.Globalization;
-using FenlerioDaemon;
+using static LantaLia.FenlerioDaemon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WN_Common;
@@ -17,6 +17,8 @@ namespace LantaLia
 {
     public class NdiCloudApp
     {
+        private static Settings Settings => FenlerioDaemon.Settings;
+        private static NdiCloudServer NdiCloudServer => FenlerioDaemon.NdiCloudServer;
         public class Ref<T>
         {
             public T Value;

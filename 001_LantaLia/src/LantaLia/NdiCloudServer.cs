@@ -95,6 +95,7 @@ namespace LantaLia
             RegisterHandler("upload", EventUpload);
             RegisterHandler("restart", HandleRestart);
             RegisterHandler("bridgeServiceRestart", HandleBridgeServiceRestart);
+            RegisterHandler("unregister", data => OnUnregister());
             FenlerioDaemon.Logger.Info("Starting " + DaemonInfo.AppName + ", Version: " + DaemonInfo.Version + " (" + FenlerioDaemon.LinkerTime.ToString("G", new CultureInfo("de-DE")) + ")");
         }
         public override void Run(string wsUrl)
