@@ -37,5 +37,10 @@ namespace LantaLia
     public bool? Diagnostics { get; set; }
 
     public List<string> Modules { get; set; } = new List<string>();
+
+    /// <summary>
+    /// When set, the mDNS query goes to this address instead of the broadcast address.
+    /// </summary>
+    public string MdnsAddress { get; set; }
   }
 }

@@ -87,6 +87,7 @@ namespace mdns
         const ushort MdnsResponseFlag = 0x8400;
         private static readonly ulong MdnsRecordHeaderLength = 12;
         const byte MdnsOffsetToken = 0xC0;
+        public static IPAddress QueryAddress = IPAddress.Broadcast;
 
         //-------------------------------------------------------
         // Public
@@ -202,7 +203,7 @@ namespace mdns
         {
             // The socket is never bound to 5353, so replies arrive at the ephemeral port it sent
             // from, and ReceiveMdnsResponse reads them from there.
-            return (socket.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, 5353 /*mDNS port*/)) >= 0);
+            return (socket.Send(data, data.Length, new IPEndPoint(QueryAddress, 5353 /*mDNS port*/)) >= 0);
         }
 
         //-------------------------------------------------------
