@@ -30,6 +30,10 @@ namespace wn_contribution_for_ndi
 
         public static frmConnectionList frmConnectionList;
 
+        static NotifyIcon trayIcon;
+        static System.Drawing.Icon iconOnline = Properties.Resources.connect;
+        static System.Drawing.Icon iconOffline = Properties.Resources.connect_red;
+
         public static JArray Configurations { get; set; }
         public static List<ConnectionTX> ConnectionsTX { get; set; }
         public static List<ConnectionRX> ConnectionsRX { get; set; }
@@ -80,6 +84,25 @@ namespace wn_contribution_for_ndi
             {
                 OfflineServer.Run();
             }
+
+            // Mono raises no ProcessExit on SIGTERM; exiting on it runs the ProcessExit handler.
+            if (Utils.RunningPlatform != Utils.Platform.Windows)
+            {
+                ExitOnSigterm();
+            }
+
+            Application.Run();
+        }
+
+        // Kept apart from Run, so Mono.Posix is only loaded where it exists.
+        static void ExitOnSigterm()
+        {
+            var sigterm = new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM);
+            new Thread(() =>
+            {
+                sigterm.WaitOne();
+                Environment.Exit(0);
+            }) { IsBackground = true }.Start();
         }
 
         public void OnShowMessageBox(string title, string message, bool error)
@@ -91,11 +114,15 @@ namespace wn_contribution_for_ndi
         { }
 
         public void OnScConnectionStateChange(bool online)
-        { }
+        {
+            if (trayIcon != null)
+                trayIcon.Icon = online ? iconOnline : iconOffline;
+        }
 
         public void OnHasOfflineModule()
         {
             frmConnectionList = new frmConnectionList();
+            trayIcon?.ContextMenu.MenuItems.Add(0, new MenuItem("Offline connections", menuItem_OfflineConnections));
         }
 
         public void OnOfflineConfigurations(JArray configs)
@@ -144,10 +171,25 @@ namespace wn_contribution_for_ndi
 
         static void CreateTrayIcon()
         {
+            // Offline until the cloud link is up; "Offline connections" joins the menu with the
+            // offline module.
+            trayIcon = new NotifyIcon
+            {
+                Icon = iconOffline,
+                Text = SharedData.DaemonInfo.AppNamePretty,
+                ContextMenu = new ContextMenu(new[]
+                {
+                    new MenuItem("Restart", menuItem_Restart),
+                    new MenuItem("Exit", menuItem_Exit)
+                }),
+                Visible = true
+            };
         }
         
         public static void HideTrayIcon()
         {
+            if (trayIcon != null)
+                trayIcon.Visible = false;
         }
 
         static void menuItem_Associate(object sender, EventArgs e) {
@@ -388,10 +430,10 @@ namespace wn_contribution_for_ndi
 
             settings["offline"] = true;
 
-            LantaLia.NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, OnSlaveMessageTX, true);
-            // RESULT_OK only means the slave was started. The link moves to CONNECTED only when
+            LantaLia.NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, WithPort(OnSlaveMessageTX, connection.Port), true);
+            // Success only means the slave was started. The link moves to CONNECTED only when
             // the "srtConnected" message arrives.
-            if (result == NdiCloudApp.StartSlaveResult.RESULT_OK)
+            if (result == NdiCloudApp.StartSlaveResult.Success)
             {
                 connection.State = ConnectionState.CONNECTING;
             }
@@ -407,7 +449,7 @@ namespace wn_contribution_for_ndi
 
         public static void StopConnection(ConnectionTX connection)
         {
-            LantaLia.NdiCloudApp.StopNdiSlave(new JObject() { ["port"] = connection.Port });
+            LantaLia.NdiCloudApp.StopNdiSlave(new JObject() { ["_key"] = connection.Port });
             connection.State = ConnectionState.STOPPED;
         }
 
@@ -440,8 +482,8 @@ namespace wn_contribution_for_ndi
 
             settings["offline"] = true;
 
-            LantaLia.NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, OnSlaveMessageRX, true);
-            if (result == NdiCloudApp.StartSlaveResult.RESULT_OK)
+            LantaLia.NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, WithPort(OnSlaveMessageRX, connection.Port), true);
+            if (result == NdiCloudApp.StartSlaveResult.Success)
             {
                 connection.State = ConnectionState.CONNECTING;
             }
@@ -455,7 +497,7 @@ namespace wn_contribution_for_ndi
 
         public static void StopConnection(ConnectionRX connection)
         {
-            LantaLia.NdiCloudApp.StopNdiSlave(new JObject() { ["port"] = connection.Port });
+            LantaLia.NdiCloudApp.StopNdiSlave(new JObject() { ["_key"] = connection.Port });
             connection.State = ConnectionState.STOPPED;
         }
 
@@ -488,6 +530,19 @@ namespace wn_contribution_for_ndi
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Puts the link's port into every message, as the worker's own lines carry none.
+        /// </summary>
+        static NdiCloudApp.SlaveMessageCallback WithPort(NdiCloudApp.SlaveMessageCallback callback, int port)
+        {
+            return (message, data) =>
+            {
+                if (data == null) data = new JObject();
+                data["port"] = port;
+                callback(message, data);
+            };
         }
 
         static void OnSlaveMessageTX(string message, JObject data)
