@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using LantaLia;
-using ScClient;
 using WN_Common;
 using Xunit;
 

@@ -153,10 +153,9 @@ namespace Tests
 
         JToken Parsed(string prefix, int from, Func<JToken, bool> match, int seconds)
         {
-            JToken found = null;
-            WaitLine(l => l.StartsWith(prefix) && (match ?? (d => true))(found = JToken.Parse(l.Substring(prefix.Length))), from, seconds);
-            Assert.True(found != null && (match ?? (d => true))(found), "no " + prefix + "from the daemon");
-            return found;
+            var line = WaitLine(l => l.StartsWith(prefix) && (match == null || match(JToken.Parse(l.Substring(prefix.Length)))), from, seconds);
+            Assert.True(line != null, "no " + prefix + "from the daemon");
+            return JToken.Parse(line.Substring(prefix.Length));
         }
     }
 }

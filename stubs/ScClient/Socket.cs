@@ -38,7 +38,6 @@ namespace ScClient
         public int PingTimeout = 20000;
         public DateTime LastFrame = DateTime.Now;
         public bool Connected;
-        public event Action<Socket> OnConnected;
         public event Action<Socket> OnDisconnected;
 
         private string url;
@@ -89,7 +88,6 @@ namespace ScClient
                     if (pingTimeout != null) PingTimeout = pingTimeout.Value<int>();
                     attempts = 0;
                     Connected = true;
-                    OnConnected?.Invoke(this);
                 });
             };
             socket.MessageReceived += (s, e) => OnFrame(e.Message);

@@ -19,6 +19,7 @@ namespace LantaLia
     {
         private static Settings Settings => FenlerioDaemon.Settings;
         private static NdiCloudServer NdiCloudServer => FenlerioDaemon.NdiCloudServer;
+
         public class Ref<T>
         {
             public T Value;
