@@ -27,22 +27,22 @@ namespace WN_Common
             macOSX = Mac
         }
 
-        public static Platform RunningPlatform
+        // Found once: the callers ask on every message and worker start.
+        public static readonly Platform RunningPlatform = FindPlatform();
+
+        private static Platform FindPlatform()
         {
-            get
+            switch (Environment.OSVersion.Platform)
             {
-                switch (Environment.OSVersion.Platform)
-                {
-                    case PlatformID.Unix:
-                        // Mono reports macOS as Unix too; only macOS has these folders.
-                        if (Directory.Exists("/Applications") && Directory.Exists("/System") && Directory.Exists("/Users"))
-                            return Platform.Mac;
-                        return Platform.Linux;
-                    case PlatformID.MacOSX:
+                case PlatformID.Unix:
+                    // Mono reports macOS as Unix too; only macOS has these folders.
+                    if (Directory.Exists("/Applications") && Directory.Exists("/System") && Directory.Exists("/Users"))
                         return Platform.Mac;
-                    default:
-                        return Platform.Windows;
-                }
+                    return Platform.Linux;
+                case PlatformID.MacOSX:
+                    return Platform.Mac;
+                default:
+                    return Platform.Windows;
             }
         }
 
