@@ -84,9 +84,9 @@ namespace Tests
             Assert.Equal(new[] { "Offline connections", "Restart", "Exit" }, tray.ContextMenu.MenuItems.Cast<MenuItem>().Select(m => m.Text));
             Assert.Same(icon("iconOnline"), tray.Icon);
             FenlerioDaemon.OnConnectionState(false);
-            Assert.Same(icon("iconOffline"), tray.Icon);
+            Assert.True(Repo.WaitUntil(() => tray.Icon == icon("iconOffline")));
             FenlerioDaemon.OnConnectionState(true);
-            Assert.Same(icon("iconOnline"), tray.Icon);
+            Assert.True(Repo.WaitUntil(() => tray.Icon == icon("iconOnline")));
         }
     }
 }

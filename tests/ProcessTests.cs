@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The program run as its users run it (the built exe under mono), for what ends or restarts
-    /// the process.
+    /// The program run as its users run it (the built exe under mono, with a system tray on the
+    /// display), for what ends or restarts the process.
     /// </summary>
     public class ProcessTests : IDisposable
     {
@@ -33,6 +34,9 @@ namespace Tests
         {
             var cloud = new Cloud(18100, options);
             children.Add(cloud);
+            // A system tray on the display, as on a desktop, so the daemon's icon docks in it.
+            children.Add(new Child("trayer", "--edge bottom --widthtype request"));
+            Thread.Sleep(1000);
             children.Add(new Child("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Exe), environment));
             return cloud;
         }

@@ -31,6 +31,7 @@ namespace wn_contribution_for_ndi
         public static frmConnectionList frmConnectionList;
 
         static NotifyIcon trayIcon;
+        static SynchronizationContext trayThread;
         static System.Drawing.Icon iconOnline = Properties.Resources.connect;
         static System.Drawing.Icon iconOffline = Properties.Resources.connect_red;
 
@@ -54,16 +55,15 @@ namespace wn_contribution_for_ndi
         {
             FenlerioDaemon.App = this;
 
-            // ProcessExit and Ctrl+C both route through FenlerioDaemon.Shutdown. Ctrl+C cancels the
-            // default kill so that shutdown runs before the explicit exit.
+            // ProcessExit routes through FenlerioDaemon.Shutdown. Ctrl+C cancels the default kill
+            // and ends the message loop, after which the program exits as from the tray's Exit.
             AppDomain.CurrentDomain.ProcessExit += (s, e) => {
                 FenlerioDaemon.Shutdown();
             };
             
             Console.CancelKeyPress += (s, e) => {
                 e.Cancel = true;
-                FenlerioDaemon.Shutdown();
-                Environment.Exit(0);
+                Application.Exit();
             };
 
             if (Utils.RunningPlatform == Utils.Platform.Windows)
@@ -85,13 +85,14 @@ namespace wn_contribution_for_ndi
                 OfflineServer.Run();
             }
 
-            // Mono raises no ProcessExit on SIGTERM; exiting on it runs the ProcessExit handler.
+            // Mono raises no ProcessExit on SIGTERM; SIGTERM ends the message loop as Ctrl+C does.
             if (Utils.RunningPlatform != Utils.Platform.Windows)
             {
                 ExitOnSigterm();
             }
 
             Application.Run();
+            menuItem_Exit(null, EventArgs.Empty);
         }
 
         // Kept apart from Run, so Mono.Posix is only loaded where it exists.
@@ -101,7 +102,7 @@ namespace wn_contribution_for_ndi
             new Thread(() =>
             {
                 sigterm.WaitOne();
-                Environment.Exit(0);
+                Application.Exit();
             }) { IsBackground = true }.Start();
         }
 
@@ -116,7 +117,7 @@ namespace wn_contribution_for_ndi
         public void OnScConnectionStateChange(bool online)
         {
             if (trayIcon != null)
-                trayIcon.Icon = online ? iconOnline : iconOffline;
+                trayThread.Post(_ => trayIcon.Icon = online ? iconOnline : iconOffline, null);
         }
 
         public void OnHasOfflineModule()
@@ -172,7 +173,9 @@ namespace wn_contribution_for_ndi
         static void CreateTrayIcon()
         {
             // Offline until the cloud link is up; "Offline connections" joins the menu with the
-            // offline module.
+            // offline module. The icon is changed only on this thread, the one that runs the
+            // message loop: from another thread Mono's tray hangs once the icon is docked.
+            trayThread = new WindowsFormsSynchronizationContext();
             trayIcon = new NotifyIcon
             {
                 Icon = iconOffline,
@@ -189,7 +192,7 @@ namespace wn_contribution_for_ndi
         public static void HideTrayIcon()
         {
             if (trayIcon != null)
-                trayIcon.Visible = false;
+                trayThread.Send(_ => trayIcon.Visible = false, null);
         }
 
         static void menuItem_Associate(object sender, EventArgs e) {
