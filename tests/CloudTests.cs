@@ -71,6 +71,21 @@ namespace Tests
             var uploaded = cloud.WaitLine(l => l.StartsWith("binary "), mark).Split(' ')[2];
             Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "old.mov")), File.ReadAllBytes(uploaded));
 
+            // An upload whose second connection can't be made is ended by stopUpload, and the next
+            // one is accepted.
+            var master = NdiCloudServer.WebsocketMasterUrl;
+            NdiCloudServer.WebsocketMasterUrl = "ws://127.0.0.1:18001/socketcluster/";
+            mark = cloud.Mark;
+            cloud.Send("initiateUpload", new { fileName = "old.mov" });
+            cloud.Ack("initiateUpload", mark);
+            cloud.Send("upload", new { fileName = "old.mov", authToken = "upload-token", offset = 0 });
+            cloud.Send("stopUpload", new { fileName = "old.mov" });
+            cloud.Ack("stopUpload", mark);
+            NdiCloudServer.WebsocketMasterUrl = master;
+            mark = cloud.Mark;
+            cloud.Send("initiateUpload", new { fileName = "old.mov" });
+            Assert.Equal(250000, (long)cloud.Ack("initiateUpload", mark)["data"]["fileSize"]);
+
             mark = cloud.Mark;
             cloud.Send("deleteRecording", new { fileName = "old.mov" });
             Assert.Null((string)cloud.Ack("deleteRecording", mark)["error"]);

@@ -49,7 +49,8 @@ namespace Tests
         public void LinkErrorsComeBackToTheCloud()
         {
             var mark = cloud.Mark;
-            cloud.Send("startSlave", new { id = "tx-none", role = "tx", ip = "127.0.0.1", port = 19110, connectionType = 0, latency = 900 });
+            // Sent without a connectionType.
+            cloud.Send("startSlave", new { id = "tx-none", role = "tx", ip = "127.0.0.1", port = 19110, latency = 900 });
             Assert.Equal("Connect timed out", (string)cloud.Event("srtConnectionFailed", mark, d => Id(d, "tx-none"))["message"]);
             cloud.Send("startSlave", new { id = "tx-unknown", role = "tx", ip = "127.0.0.1", port = 19111, connectionType = 0, ndiSourceNames = new[] { "NOBODY (Nothing)" } });
             Assert.Equal("NDI source not found: NOBODY (Nothing)", (string)cloud.Event("ndiError", mark, d => Id(d, "tx-unknown"))["message"]);

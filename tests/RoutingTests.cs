@@ -21,6 +21,18 @@ namespace Tests
             Assert.Equal(output, (string)cloud.Event("routerThumbnail", mark, d => (string)d["source"] == output)["source"]);
             Assert.Equal(1920, (int)cloud.Event("routerStats", mark, d => (string)d["source"] == output)["width"]);
 
+            // Switching a route's source restarts its thumbnail worker; its thumbnails go on.
+            var desk = Environment.MachineName + " (Desk)";
+            cloud.Send("createRoute", new { name = "rDesk" });
+            for (int i = 0; i < 4; i++)
+            {
+                cloud.Send("routeSource", new { route = "rDesk", source = i % 2 == 0 ? "CAM1 (Camera 1)" : "CAM2 (Camera 2)", thumbnailRefreshInterval = 100 });
+                cloud.Event("routerThumbnail", cloud.Mark, d => (string)d["source"] == desk);
+            }
+            cloud.Event("routerThumbnail", cloud.Mark, d => (string)d["source"] == desk);
+            Assert.True(Repo.WaitUntil(() => Repo.Pids("--mode thumb-stats --ndi-source " + desk).Count == 1));
+            cloud.Send("deleteRoute", new { name = "rDesk" });
+
             cloud.Send("routeSource", new { route = "rMissing", source = "CAM1 (Camera 1)", thumbnailRefreshInterval = 500 });
             Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, cloud.Event("routerOutput", mark, d => (string)d["route"] == "rMissing")["ndiName"].Type);
 

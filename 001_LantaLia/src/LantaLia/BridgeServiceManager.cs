@@ -91,6 +91,7 @@ public class BridgeServiceManager
             bridgeProc.BeginOutputReadLine();
         } catch (Exception e) {
             Logger.Error("Error starting NDI bridge: " + e.Message);
+            bridgeProc = null;
         }
     }
 

@@ -152,6 +152,9 @@ namespace LantaLia
 				FenlerioDaemon.Logger.Error("FetchDevices failed: " + e);
 				return false;
 			}
+			finally {
+				capturingProcess.Dispose();
+			}
 		}
 
 		private class Framework {

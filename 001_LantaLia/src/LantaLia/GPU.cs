@@ -91,6 +91,7 @@ namespace LantaLia {
 						}
 					}
 				}
+				process.Dispose();
 
 				// The GPU count is the shortest list, so a GPU missing any field drops that GPU
 				// and all after it.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Text.RegularExpressions;
@@ -60,7 +61,7 @@ namespace LantaLia
         private static string[] connectTypes = { "rendezvous", "caller", "listener" };
         public static string workerName = isXS ? "meldefen_cloud_xs_worker" : "meldefen_connect_worker";
 
-        private static Dictionary<int, Slave> slaves = new Dictionary<int, Slave>();
+        private static IDictionary<int, Slave> slaves = new ConcurrentDictionary<int, Slave>();
         private static ThreadSafeList<Process> listSourcesSlaves = new ThreadSafeList<Process>();
 
         private static bool exiting = false;
@@ -192,6 +193,7 @@ namespace LantaLia
                     Logger.Error("fixing duration failed for: " + filePath);
                     NdiCloudServer.EmitMessage("recordingConversionError", new { localPath = filePath.Replace(".processing", "") });
                 }
+                proc.Dispose();
             };
             proc.Start();
         }
@@ -256,6 +258,7 @@ namespace LantaLia
                     !entry.Value.arguments.ContainsKey("offline"),
                     true,
                     entry.Value.slaveRawMessageCallback);
+                try { proc.Dispose(); } catch (Exception) { }
                 return;
             }
 
@@ -689,7 +692,7 @@ namespace LantaLia
                 slave.messageLoopStdout = new Thread(() =>
                 {
                     bool firstStats = false; // SRT statistics workaround
-                    bool isRouterStats = (int)slave.arguments["connectionType"] == 6;
+                    bool isRouterStats = (int?)slave.arguments["connectionType"] == 6;
                     while (true)
                     {
                         var argument = proc.StandardOutput.ReadLine();
@@ -1111,7 +1114,7 @@ namespace LantaLia
                             }
                             else if (json["tx"] != null)
                             {
-                                json["time"] = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
+                                json["time"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
                                 onSlaveMessage("webrtcStatistics", json);
                             }
                             else if (json["ndiFailOverSourceName"] != null)
@@ -1179,7 +1182,7 @@ namespace LantaLia
                 });
                 slave.messageLoopStderr = new Thread(() =>
                 {
-                    bool isRouterStats = (int)slave.arguments["connectionType"] == 6;
+                    bool isRouterStats = (int?)slave.arguments["connectionType"] == 6;
                     while (true)
                     {
                         var argument = proc.StandardError.ReadLine();
@@ -1253,7 +1256,7 @@ namespace LantaLia
                             }
                             else
                             {
-                                json["time"] = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
+                                json["time"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
                                 onSlaveMessage("webrtcStatistics", json);
                             }
                         }
@@ -1638,6 +1641,7 @@ namespace LantaLia
                 Thread.Sleep(stop ? 2000 : 100);
                 if (stop & !proc.HasExited)
                 {
+                    proc.Dispose();
                     proc = Utils.CreateShellProcess("systemctl kill MeldeFenRunner");
                     proc.Start();
                     Logger.Info("MeldeFenRunner killing");
@@ -1646,6 +1650,7 @@ namespace LantaLia
                     Thread.Sleep(3000);
                 }
             }
+            proc.Dispose();
             Logger.Info("MeldeFenRunner " + (stop ? "stopped" : "started"));
         }
 

@@ -456,8 +456,8 @@ namespace LantaLia
 
                                 // wsOpen on this connection becomes true only once EventIdentify
                                 // in MasterServer has answered, so no bytes are sent before
-                                // identification.
-                                while (!masterServer.wsOpen)
+                                // identification; a stopUpload ends the wait.
+                                while (!masterServer.wsOpen && !cancelUpload)
                                 {
                                     Thread.Sleep(100);
                                 }
@@ -563,12 +563,13 @@ namespace LantaLia
                 var data = (JObject)eventData;
                 if (data["fileName"] != null)
                 {
-                    if (uploadThread != null)
+                    var thread = uploadThread;
+                    if (thread != null)
                     {
                         cancelUpload = true;
                         // The task blocks until the upload thread has noticed the flag and sent
                         // "finishUpload". Only then is the stop acknowledged.
-                        uploadThread.Join();
+                        thread.Join();
                         uploadThread = null;
                     }
                 }

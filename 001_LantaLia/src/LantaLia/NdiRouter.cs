@@ -212,15 +212,18 @@ namespace LantaLia
         // generator is disposed.
         worker.Exited += (sender, e) =>
         {
-          if (!disposedValue)
-            Start(source, thumbnailRefreshInterval);
+          lock (this)
+            if (!disposedValue)
+              Start(source, thumbnailRefreshInterval);
         };
         worker.Start();
+        // The reader keeps its own worker, which Restart may replace or clear while it runs.
+        var process = worker;
         readerThread = new Thread(() =>
           {
             while (!disposedValue)
             {
-              var line = worker.StandardError.ReadLine();
+              var line = process.StandardError.ReadLine();
               if (line == null)
                 break;
 
@@ -310,6 +313,8 @@ namespace LantaLia
 
       protected virtual void Dispose(bool disposing)
       {
+        // Under the Exited handler's lock, so a worker it is relaunching is the one killed here.
+        lock (this)
         if (!disposedValue)
         {
           // Set before killing the worker so the Exited handler sees it and does not relaunch.

@@ -27,7 +27,7 @@ namespace mdns
             int iFormatStart = sourceName.IndexOf('(');
             if (iFormatStart >= 0)
             {
-                int iFormatEnd = sourceName.IndexOf(')');
+                int iFormatEnd = sourceName.IndexOf(')', iFormatStart);
                 if (iFormatEnd >= 0)
                 {
                     // Text before "(" becomes the name with trailing spaces removed. The text

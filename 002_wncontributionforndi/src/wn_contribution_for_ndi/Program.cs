@@ -135,12 +135,15 @@ namespace wn_contribution_for_ndi
                     Program.Configurations = configs;
 
                     // The configurations are written while still under the lock, so the file and
-                    // the in-memory array are replaced together. Any write failure is swallowed
-                    // and leaves only the in-memory copy changed.
+                    // the in-memory array are replaced together. A write failure is logged and
+                    // leaves only the in-memory copy changed.
                     File.WriteAllText(FenlerioDaemon.settingsPath + "/configurations.json", JsonConvert.SerializeObject(configs));
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                FenlerioDaemon.Logger.Error("Failed to save configurations: " + ex.Message);
+            }
         }
 
         public void OnCreateTrayIcon()
