@@ -117,7 +117,7 @@ namespace Tests
             protected override void OnConnectionStateChanged(bool state) { States.Add(state); }
             protected override void OnHandleLicense(JObject data) { }
             protected override void OnLoginFailed() { }
-            protected override void OnSocketClutsterOfflineOrNotResponding() { }
+            protected override void OnSocketClusterOfflineOrNotResponding() { }
             protected override void OnUpdatePending() { }
         }
 

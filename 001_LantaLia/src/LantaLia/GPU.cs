@@ -36,7 +36,7 @@ namespace LantaLia {
 
 		public void Poll() {
 			try {
-				Process process = CreatProcess();
+				Process process = CreateProcess();
 
 				List<string> productNames = new List<string>();
 				List<int> gpuUtils = new List<int>();
@@ -117,7 +117,7 @@ namespace LantaLia {
 			}
 		}
 
-		Process CreatProcess() {
+		Process CreateProcess() {
 			var process = new Process() {
 				StartInfo = new ProcessStartInfo {
 					FileName = "nvidia-smi",

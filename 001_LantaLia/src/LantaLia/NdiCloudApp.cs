@@ -84,7 +84,7 @@ namespace LantaLia
 
         static NdiCloudApp()
         {
-            publicStartDeadSlavesCleaner();
+            StartDeadSlavesCleaner();
         }
 
         public static Process CreateProcess(string processName, string arguments)
@@ -381,7 +381,7 @@ namespace LantaLia
             return recordingsWatcher != null;
         }
 
-        private static void publicStartDeadSlavesCleaner()
+        private static void StartDeadSlavesCleaner()
         {
             deadSlavesCleaner = new Thread(() =>
             {
@@ -1357,7 +1357,7 @@ namespace LantaLia
             SendKinesisCredentialsToSlave(k.Value, (string)data["kinesisAccessKey"], (string)data["kinesisSecretKey"], (string)data["kinesisSessionToken"]);
         }
 
-        public static bool HandleRemovetream(JObject data)
+        public static bool HandleRemoveStream(JObject data)
         {
             string channel = (string)data["channel"];
             int slot = (int)data["slot"];

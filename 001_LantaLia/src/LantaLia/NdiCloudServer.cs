@@ -21,9 +21,9 @@ namespace LantaLia
 {
     public class NdiCloudServer : CloudServer
     {
-        private static int initialNdisourcesTimeout = 5000;
+        private static int initialNdiSourcesTimeout = 5000;
         private DateTime lastHandleNdiSources = new DateTime(1970, 1, 1);
-        private int listNdiSourcesTimeout = initialNdisourcesTimeout;
+        private int listNdiSourcesTimeout = initialNdiSourcesTimeout;
         public static List<string> CurrentNdiSources = new List<string>();
 
         public static string WebsocketMasterUrl;
@@ -169,7 +169,7 @@ namespace LantaLia
                         HandleNdiSources(listNdiSourcesTimeout);
                         // Only the first NDI discovery uses the short 5 s timeout. Every later
                         // discovery waits 60 s.
-                        if (listNdiSourcesTimeout == initialNdisourcesTimeout)
+                        if (listNdiSourcesTimeout == initialNdiSourcesTimeout)
                         {
                             listNdiSourcesTimeout = 60000;
                         }
@@ -189,7 +189,7 @@ namespace LantaLia
                 Thread.Sleep(1000);
             }
         }
-        private void HandleBlackmagicInpus()
+        private void HandleBlackmagicInputs()
         {
             Task.Factory.StartNew(() =>
             {
@@ -544,7 +544,7 @@ namespace LantaLia
             protected override void OnLoginFailed()
             {
             }
-            protected override void OnSocketClutsterOfflineOrNotResponding()
+            protected override void OnSocketClusterOfflineOrNotResponding()
             {
             }
             protected override void OnUpdatePending()
@@ -602,7 +602,7 @@ namespace LantaLia
         private void EventRemoveStream(string name, object eventData, Emitter.Ackcall ack)
         {
             OnEvent(name, eventData);
-            NdiCloudApp.HandleRemovetream((JObject)eventData);
+            NdiCloudApp.HandleRemoveStream((JObject)eventData);
         }
 
         private void EventUpdateCredentials(string name, object eventData, Emitter.Ackcall ack)
@@ -1146,7 +1146,7 @@ namespace LantaLia
             }
             else
             {
-                HandleBlackmagicInpus();
+                HandleBlackmagicInputs();
                 HandleFreeAudioDevices();
                 HandleGpuDevices();
 
@@ -1238,7 +1238,7 @@ namespace LantaLia
             FenlerioDaemon.KillAllWorkers();
         }
 
-        protected override void OnSocketClutsterOfflineOrNotResponding()
+        protected override void OnSocketClusterOfflineOrNotResponding()
         {
             FenlerioDaemon.Logger.Error("SC offline or not responding. Recreating Websocket.");
             this.CreateWebsocket();

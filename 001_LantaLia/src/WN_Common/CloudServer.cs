@@ -64,7 +64,7 @@ namespace WN_Common
                 if (socket != null && socket.Connected && (DateTime.Now - socket.LastFrame).TotalMilliseconds > socket.PingTimeout)
                 {
                     socket.LastFrame = DateTime.Now;
-                    OnSocketClutsterOfflineOrNotResponding();
+                    OnSocketClusterOfflineOrNotResponding();
                 }
             };
             pingTimer.Start();
@@ -174,7 +174,7 @@ namespace WN_Common
         protected abstract void OnConnectionStateChanged(bool state);
         protected abstract void OnHandleLicense(JObject data);
         protected abstract void OnLoginFailed();
-        protected abstract void OnSocketClutsterOfflineOrNotResponding();
+        protected abstract void OnSocketClusterOfflineOrNotResponding();
         protected abstract void OnUpdatePending();
     }
 }

@@ -445,7 +445,7 @@ namespace mdns
         /// Creates a broadcast UDP client
         /// </summary>
         //-------------------------------------------------------
-        private static UdpClient UDPBroadcastTrueValue()
+        private static UdpClient CreateBroadcastClient()
         {
             try
             {
@@ -469,7 +469,7 @@ namespace mdns
         //-------------------------------------------------------
         private static UdpClient CreateSocket()
         {
-            return UDPBroadcastTrueValue();
+            return CreateBroadcastClient();
         }
 
         //-------------------------------------------------------
