@@ -433,14 +433,14 @@ namespace LantaLia
             bool isBeginning = false;
             while (!proc.StandardOutput.EndOfStream)
             {
-                var argument = proc.StandardOutput.ReadLine();
-                if (!isBeginning && argument == "NDI sources: ")
+                var line = proc.StandardOutput.ReadLine();
+                if (!isBeginning && line == "NDI sources: ")
                 {
                     isBeginning = true;
                 }
                 else if (isBeginning)
                 {
-                    ndiSources.Add(argument);
+                    ndiSources.Add(line);
                 }
             }
             listSourcesSlaves.Remove(proc);
@@ -457,11 +457,11 @@ namespace LantaLia
             JArray obj = null;
             while (!proc.StandardOutput.EndOfStream)
             {
-                var argument = proc.StandardOutput.ReadLine();
+                var line = proc.StandardOutput.ReadLine();
 
                 try
                 {
-                    obj = JArray.Parse(argument);
+                    obj = JArray.Parse(line);
                     break;
                 }
                 catch (Exception) { }
@@ -480,11 +480,11 @@ namespace LantaLia
             JArray obj = null;
             while (!proc.StandardOutput.EndOfStream)
             {
-                var argument = proc.StandardOutput.ReadLine();
+                var line = proc.StandardOutput.ReadLine();
 
                 try
                 {
-                    obj = JArray.Parse(argument);
+                    obj = JArray.Parse(line);
                     break;
                 }
                 catch (Exception) { }
@@ -695,52 +695,52 @@ namespace LantaLia
                     bool isRouterStats = (int?)slave.arguments["connectionType"] == 6;
                     while (true)
                     {
-                        var argument = proc.StandardOutput.ReadLine();
-                        if (argument == null) break;
-                        if (!argument.Contains("avg_time") && !argument.Contains("sid") && !argument.Contains("\"image\"")
+                        var line = proc.StandardOutput.ReadLine();
+                        if (line == null) break;
+                        if (!line.Contains("avg_time") && !line.Contains("sid") && !line.Contains("\"image\"")
                             && !isFreeAudio)
                         {
-                            Logger.Debug(argument);
+                            Logger.Debug(line);
                         }
-                        if (argument == "connected")
+                        if (line == "connected")
                         {
                             onSlaveMessage("srtConnected");
                         }
-                        else if (argument == "srt_connect: error")
+                        else if (line == "srt_connect: error")
                         {
                             var data = new JObject();
                             data["message"] = "Connect timed out";
                             onSlaveMessage("srtConnectionFailed", data);
                             slaves.Remove(key);
                         }
-                        else if (argument == "srt receive timeout reached")
+                        else if (line == "srt receive timeout reached")
                         {
                             onSlaveMessage("srtReceiveTimeoutReached");
                         }
-                        else if (argument == "rtmp connected")
+                        else if (line == "rtmp connected")
                         {
                             onSlaveMessage("rtmpConnected");
                         }
-                        else if (argument == "rist connected")
+                        else if (line == "rist connected")
                         {
                             onSlaveMessage("ristConnected");
                         }
-                        else if (argument.Contains("Could not open rtmp stream"))
+                        else if (line.Contains("Could not open rtmp stream"))
                         {
                             onSlaveMessage("rtmpConnectionFailed");
                             slaves.Remove(key);
                         }
-                        else if (argument == "webrtc signed in")
+                        else if (line == "webrtc signed in")
                         {
                             onSlaveMessage("webRtcConnected");
                         }
-                        else if (argument == "webrtc error")
+                        else if (line == "webrtc error")
                         {
                             onSlaveMessage("webRtcError");
                         }
-                        else if (argument.Contains("ICEConnectionState"))
+                        else if (line.Contains("ICEConnectionState"))
                         {
-                            string[] arr = argument.Split(':');
+                            string[] arr = line.Split(':');
                             if (arr.Length >= 2)
                             {
                                 if (int.TryParse(arr[1].Trim(), out int iceState))
@@ -751,21 +751,21 @@ namespace LantaLia
                                 }
                             }
                         }
-                        else if (argument.Contains("recording started"))
+                        else if (line.Contains("recording started"))
                         {
                             onSlaveMessage("recordingStarted");
                         }
-                        else if (argument.Contains("thumbs started"))
+                        else if (line.Contains("thumbs started"))
                         {
                             onSlaveMessage("thumbsStarted");
                         }
-                        else if (argument.Contains("multiview running"))
+                        else if (line.Contains("multiview running"))
                         {
                             onSlaveMessage("multiviewStarted");
                         }
-                        else if (argument.Contains("NDI sender:"))
+                        else if (line.Contains("NDI sender:"))
                         {
-                            slave.ndiOutputName.Value = argument.Substring(12, argument.Length - 12);
+                            slave.ndiOutputName.Value = line.Substring(12, line.Length - 12);
                             RouteTargetRequest(slave.arguments, onSlaveMessage, slave.ndiOutputName.Value);
                             onSlaveMessage("ndiError", new JObject {
                                 { "message", null }
@@ -779,58 +779,58 @@ namespace LantaLia
                                 });
                             }
                         }
-                        else if (argument.Contains("NDI source not found:"))
+                        else if (line.Contains("NDI source not found:"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument == ("No NDI sources found"))
+                        else if (line == ("No NDI sources found"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                {"message", argument}
+                                {"message", line}
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("Could not create NDI source:"))
+                        else if (line.Contains("Could not create NDI source:"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument == ("Did not receive NDI frames for 10s"))
+                        else if (line == ("Did not receive NDI frames for 10s"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("Could not create dante instance"))
+                        else if (line.Contains("Could not create dante instance"))
                         {
                             onSlaveMessage("danteError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("Failed to create BM"))
+                        else if (line.Contains("Failed to create BM"))
                         {
                             onSlaveMessage("blackmagicError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument == "failed to get webcontrol url")
+                        else if (line == "failed to get webcontrol url")
                         {
                             onSlaveMessage("ndiError", new JObject {
                                 { "message", "Web UI not found" }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.StartsWith("failed to bind:"))
+                        else if (line.StartsWith("failed to bind:"))
                         {
-                            if (int.TryParse(argument.Substring(argument.Length - 1, 1), out int offset))
+                            if (int.TryParse(line.Substring(line.Length - 1, 1), out int offset))
                             {
                                 onSlaveMessage("ndiError", new JObject {
                                     { "message", "Failed to listen: " + ((int)slave.arguments["port"] + offset) }
@@ -838,35 +838,35 @@ namespace LantaLia
                             }
                             slaves.Remove(key);
                         }
-                        else if (!isWebRtc && argument.Contains("overloaded")
-                            && (argument.StartsWith("encoder") || argument.StartsWith("decoder")))
+                        else if (!isWebRtc && line.Contains("overloaded")
+                            && (line.StartsWith("encoder") || line.StartsWith("decoder")))
                         {
                             var data = new JObject();
-                            data["side"] = argument.StartsWith("encoder") ? "tx" : "rx";
+                            data["side"] = line.StartsWith("encoder") ? "tx" : "rx";
                             onSlaveMessage("codecOverloaded", data);
                         }
-                        else if (argument.Contains("CUDA init failed. Exiting"))
+                        else if (line.Contains("CUDA init failed. Exiting"))
                         {
                             onSlaveMessage("ndiError", new JObject {
                                 { "message", "CUDA not supported" }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("ATEM socket connected"))
+                        else if (line.Contains("ATEM socket connected"))
                         {
                             onSlaveMessage("atemConnected", new JObject{
-                                { "message", argument }
+                                { "message", line }
                             });
                         }
-                        else if (argument.Contains("ATEM socket timed out"))
+                        else if (line.Contains("ATEM socket timed out"))
                         {
                             onSlaveMessage("atemError", new JObject{
-                                {"message", argument}
+                                {"message", line}
                             });
                         }
-                        else if (argument.StartsWith("onMeetingStatusChanged:"))
+                        else if (line.StartsWith("onMeetingStatusChanged:"))
                         {
-                            Match match = Regex.Match(argument, @"onMeetingStatusChanged:\s+(\d+)\s+(\d+)");
+                            Match match = Regex.Match(line, @"onMeetingStatusChanged:\s+(\d+)\s+(\d+)");
                             int newStatus = int.Parse(match.Groups[1].Value);
 
                             if (newStatus == 3)
@@ -880,58 +880,58 @@ namespace LantaLia
                                 zoomConnected[key] = false;
                             }
                         }
-                        else if (argument.Contains("InitSDK failed") || argument.Contains("Join meeting failed") || argument.Contains("Auth failed"))
+                        else if (line.Contains("InitSDK failed") || line.Contains("Join meeting failed") || line.Contains("Auth failed"))
                         {
-                            int i = argument.IndexOf(':');
-                            if (i > 0) argument = argument.Substring(0, i);
+                            int i = line.IndexOf(':');
+                            if (i > 0) line = line.Substring(0, i);
                             onSlaveMessage("zoomError", new JObject {
-                                {"message", argument}
+                                {"message", line}
                             });
                             slaves.Remove(key);
                             zoomConnected[key] = false;
                         }
-                        else if (argument.Contains("Driver does not support")
-                            || argument.Contains("Cannot load nvcuda.dll")
-                            || argument.Contains("No NVENC capable devices found")
-                            || argument.Contains("Cannot load NvEncodeAPIGetMaxSupportedVersion")
-                            || argument.Contains("Cannot load libcuda.so"))
+                        else if (line.Contains("Driver does not support")
+                            || line.Contains("Cannot load nvcuda.dll")
+                            || line.Contains("No NVENC capable devices found")
+                            || line.Contains("Cannot load NvEncodeAPIGetMaxSupportedVersion")
+                            || line.Contains("Cannot load libcuda.so"))
                         {
                             string msg = "NVENC ";
-                            if (argument.Contains("hevc_nvenc")) msg += "H265 ";
-                            else if (argument.Contains("h264_nvenc")) msg += "H264 ";
+                            if (line.Contains("hevc_nvenc")) msg += "H265 ";
+                            else if (line.Contains("h264_nvenc")) msg += "H264 ";
                             msg += "not supported";
                             onSlaveMessage("ndiError", new JObject {
                                 {"message", msg}
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("OpenEncodeSessionEx failed: out of memory"))
+                        else if (line.Contains("OpenEncodeSessionEx failed: out of memory"))
                         {
                             string msg = "NVENC ";
-                            if (argument.Contains("hevc_nvenc")) msg += "H265 ";
-                            else if (argument.Contains("h264_nvenc")) msg += "H264 ";
+                            if (line.Contains("hevc_nvenc")) msg += "H265 ";
+                            else if (line.Contains("h264_nvenc")) msg += "H264 ";
                             msg += "maximum number of concurrent streams reached";
                             onSlaveMessage("ndiError", new JObject {
                                 {"message", msg}
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("Error: videotoolbox does not support"))
+                        else if (line.Contains("Error: videotoolbox does not support"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                {"message", argument}
+                                {"message", line}
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("The hardware encoder may be busy, or not supported"))
+                        else if (line.Contains("The hardware encoder may be busy, or not supported"))
                         {
                             onSlaveMessage("ndiError", new JObject {
                                 { "message", "Hardware encoder is not supported" }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("Error initializing an internal MFX session")
-                            || argument.Contains("qsv not supported"))
+                        else if (line.Contains("Error initializing an internal MFX session")
+                            || line.Contains("qsv not supported"))
                         {
                             onSlaveMessage("ndiError", new JObject {
                                 { "message", "QuickSync encoder is not supported" }
@@ -939,54 +939,54 @@ namespace LantaLia
                             slaves.Remove(key);
                             break;
                         }
-                        else if (argument.Contains("Interlaced alpha not supported for"))
+                        else if (line.Contains("Interlaced alpha not supported for"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("No video frames received"))
+                        else if (line.Contains("No video frames received"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if ((argument.StartsWith("Whip") || argument.StartsWith("Whep"))
-                            && (argument.Contains("failed to connect") || argument.Contains("failed to get turn server")))
+                        else if ((line.StartsWith("Whip") || line.StartsWith("Whep"))
+                            && (line.Contains("failed to connect") || line.Contains("failed to get turn server")))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.Contains("Video codecs do not match")
-                            || argument.Contains("Audio codecs do not match")
-                            || argument.Contains("Unsupported NDI source")
-                            || argument.Contains("NDI source has"))
+                        else if (line.Contains("Video codecs do not match")
+                            || line.Contains("Audio codecs do not match")
+                            || line.Contains("Unsupported NDI source")
+                            || line.Contains("NDI source has"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (Regex.IsMatch(argument, "Failed to (config|parse) filter graph"))
+                        else if (Regex.IsMatch(line, "Failed to (config|parse) filter graph"))
                         {
                             onSlaveMessage("ndiError", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                             slaves.Remove(key);
                         }
-                        else if (argument.StartsWith("remove ignored"))
+                        else if (line.StartsWith("remove ignored"))
                         {
-                            int i = argument.IndexOf(':');
-                            if (i > 0) argument = argument.Substring(i + 2);
+                            int i = line.IndexOf(':');
+                            if (i > 0) line = line.Substring(i + 2);
                             onSlaveMessage("removeFailed", new JObject {
-                                { "message", argument }
+                                { "message", line }
                             });
                         }
-                        else if (argument.Contains("kinesis stdInThread started"))
+                        else if (line.Contains("kinesis stdInThread started"))
                         {
                             SendKinesisCredentialsToSlave(slave, "", "", "");
 
@@ -1010,14 +1010,14 @@ namespace LantaLia
                         {
                             if (isFreeAudio)
                             {
-                                if (argument.StartsWith("["))
+                                if (line.StartsWith("["))
                                 {
                                     slave.aliveTime = DateTime.UtcNow.Ticks;
                                 }
-                                else if (Regex.IsMatch(argument, "No (input|output) device found"))
+                                else if (Regex.IsMatch(line, "No (input|output) device found"))
                                 {
                                     onSlaveMessage("ndiError", new JObject {
-                                        { "message", argument }
+                                        { "message", line }
                                     });
                                     slaves.Remove(key);
                                     continue;
@@ -1025,9 +1025,9 @@ namespace LantaLia
                             }
                         }
 
-                        if (onSlaveRawMessage != null && argument.StartsWith("{"))
+                        if (onSlaveRawMessage != null && line.StartsWith("{"))
                         {
-                            string json = argument.EndsWith(",") ? argument.Substring(0, argument.Length - 1) : argument;
+                            string json = line.EndsWith(",") ? line.Substring(0, line.Length - 1) : line;
                             if (json.Contains("\"image\""))
                             {
                                 slave.aliveTime = DateTime.UtcNow.Ticks;
@@ -1064,7 +1064,7 @@ namespace LantaLia
 
                         try
                         {
-                            var json = JObject.Parse(argument.EndsWith(",") ? argument.Substring(0, argument.Length - 1) : argument);
+                            var json = JObject.Parse(line.EndsWith(",") ? line.Substring(0, line.Length - 1) : line);
                             bool stdoutWorks = !json.HasValues;
                             slave.aliveTime = DateTime.UtcNow.Ticks;
 
@@ -1185,49 +1185,49 @@ namespace LantaLia
                     bool isRouterStats = (int?)slave.arguments["connectionType"] == 6;
                     while (true)
                     {
-                        var argument = proc.StandardError.ReadLine();
-                        if (argument == null) break;
+                        var line = proc.StandardError.ReadLine();
+                        if (line == null) break;
                         if (isFileTransfer)
                         {
-                            Logger.Debug(argument);
-                            if (argument.Contains("Writing output to") || argument.Contains("Target connected"))
+                            Logger.Debug(line);
+                            if (line.Contains("Writing output to") || line.Contains("Target connected"))
                             {
                                 onSlaveMessage("fileTransferStarted");
                             }
-                            else if (argument == "Download COMPLETE." || argument == "Buffers flushed")
+                            else if (line == "Download COMPLETE." || line == "Buffers flushed")
                             {
                                 onSlaveMessage("fileTransferFinished");
                             }
-                            else if ((((string)slave.arguments["role"]) == "tx" && argument.Contains("Connection closed"))
-                                || argument.Contains("SRT error") || argument.Contains("Error opening file"))
+                            else if ((((string)slave.arguments["role"]) == "tx" && line.Contains("Connection closed"))
+                                || line.Contains("SRT error") || line.Contains("Error opening file"))
                             {
                                 onSlaveMessage("fileTransferFailed");
                             }
                         }
 
-                        if (onSlaveRawMessage != null && argument.StartsWith("{"))
+                        if (onSlaveRawMessage != null && line.StartsWith("{"))
                         {
-                            if (argument.Contains("\"image\""))
+                            if (line.Contains("\"image\""))
                             {
                                 slave.aliveTime = DateTime.UtcNow.Ticks;
-                                onSlaveRawMessage("previewImage", argument);
+                                onSlaveRawMessage("previewImage", line);
                                 continue;
                             }
-                            else if (!isRouterStats && argument.Contains("\"realFps\""))
+                            else if (!isRouterStats && line.Contains("\"realFps\""))
                             {
                                 slave.aliveTime = DateTime.UtcNow.Ticks;
                                 if (Settings.ExtensiveLogging)
                                 {
-                                    Logger.Debug("Connection stats (" + ((int)slave.arguments["port"]).ToString() + ") " + argument);
+                                    Logger.Debug("Connection stats (" + ((int)slave.arguments["port"]).ToString() + ") " + line);
                                 }
-                                onSlaveRawMessage("stats", argument);
+                                onSlaveRawMessage("stats", line);
                                 continue;
                             }
                         }
 
                         try
                         {
-                            var json = JObject.Parse(argument);
+                            var json = JObject.Parse(line);
                             slave.aliveTime = DateTime.UtcNow.Ticks;
 
                             if (json["image"] != null)
