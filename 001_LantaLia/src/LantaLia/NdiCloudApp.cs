@@ -113,15 +113,13 @@ namespace LantaLia
 
             if (Environment.OSVersion.Platform != PlatformID.Win32NT && Environment.OSVersion.Platform != PlatformID.Win32Windows)
             {
-                // make the program lib path available for 'dotnet test' etc &.
+                // make the program lib path available for 'dotnet test' etc.
                 string ld_lib_path = Environment.GetEnvironmentVariable("LD_LIBRARY_PATH");
                 string runpath = Directory.GetCurrentDirectory();
                 ld_lib_path = ld_lib_path + ":" + runpath;
                 proc.StartInfo.EnvironmentVariables["LD_LIBRARY_PATH"] = ld_lib_path;
 
-                string audio_sink = Environment.GetEnvironmentVariable("PULSE_SINK");
-                audio_sink = "alsa_output.platform-sound.stereo-fallback";
-                proc.StartInfo.EnvironmentVariables["PULSE_SINK"] = audio_sink;
+                proc.StartInfo.EnvironmentVariables["PULSE_SINK"] = "alsa_output.platform-sound.stereo-fallback";
             }
             else
             {
@@ -388,7 +386,7 @@ namespace LantaLia
                 while (!exiting)
                 {
                     Thread.Sleep(60000);
-                    if ((DateTime.Now.Ticks - lastSlaveExitedTime) / 10000000L >= 30L)
+                    if ((DateTime.Now.Ticks - lastSlaveExitedTime) / TimeSpan.TicksPerSecond >= 30L)
                     {
                         var removeSlaves = new List<int>();
                         try
@@ -1666,7 +1664,7 @@ namespace LantaLia
         private static string CreateCmdLine(JObject parameters)
         {
             int port = parameters["webRtcPort"] != null ? parameters.Value<int>("webRtcPort") : parameters.Value<int>("port");
-            string cmdLine = "--json --" + parameters.Value<string>("role") + " " + "--ip \"" + EscapeArg(parameters.Value<string>("ip")) + "\" " + "--port " + ((int)port).ToString() + " ";
+            string cmdLine = "--json --" + parameters.Value<string>("role") + " --ip \"" + EscapeArg(parameters.Value<string>("ip")) + "\" --port " + port + " ";
             if (parameters["connectTimeout"] != null)
             {
                 cmdLine += "--connect-timeout " + parameters.Value<int>("connectTimeout").ToString() + " ";
@@ -2044,7 +2042,7 @@ namespace LantaLia
                 {
                     cmdLine += "--no-port ";
                 }
-            if (parameters["queueSize"] != null)
+                if (parameters["queueSize"] != null)
                 {
                     cmdLine += "--queue-size " + parameters.Value<int>("queueSize") + " ";
                 }
@@ -2197,7 +2195,7 @@ namespace LantaLia
         {
             int pktsize = parameters.Value<int>("cbr") / 1316;
             string cmdLine = "-f -pf:json -s:" + pktsize + " ";
-            string urlParams = "srt://" + (((int)parameters.Value<int>("connectType") == 2 ? "" : parameters.Value<string>("ip"))
+            string urlParams = "srt://" + ((parameters.Value<int>("connectType") == 2 ? "" : parameters.Value<string>("ip"))
             + ":" + parameters.Value<int>("port").ToString())
             + "?mode=" + connectTypes[parameters.Value<int>("connectType")]
             + "&maxbw=" + parameters.Value<int>("cbr").ToString();

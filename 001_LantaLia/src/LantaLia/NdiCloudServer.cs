@@ -230,11 +230,11 @@ namespace LantaLia
             if (LegacyBackend)
             {
                 // On the legacy backend the port number itself is the connection key.
-                connectionKey = (int)data.Value<int>("port");
+                connectionKey = data.Value<int>("port");
             }
             else
             {
-                var connectionId = (string)data.Value<string>("id");
+                var connectionId = data.Value<string>("id");
                 if (!connectionKeys.TryGetValue(connectionId, out connectionKey))
                 {
                     // Non-legacy string ids are mapped to small integers handed out in sequence
@@ -299,7 +299,7 @@ namespace LantaLia
 
                 if (!LegacyBackend)
                 {
-                    var connectionId = (string)data.Value<string>("id");
+                    var connectionId = data.Value<string>("id");
                     if (connectionId != null && connectionKeys.ContainsKey(connectionId))
                     {
                         connectionKeys.Remove(connectionId);
@@ -1190,10 +1190,9 @@ namespace LantaLia
 
         protected override void OnHandleLicense(JObject data)
         {
-            var dataCopy = data;
             Task.Factory.StartNew(() =>
             {
-                if (dataCopy["recordingDirectory"] != null && dataCopy["recordingDirectory"].Value<string>() != "")
+                if (data["recordingDirectory"] != null && data["recordingDirectory"].Value<string>() != "")
                 {
                     // The watcher is restarted when the folder changes or when no watcher exists.
                     // Settings are saved and a status is sent even if a step failed.
@@ -1221,10 +1220,10 @@ namespace LantaLia
                     }
                 }
 
-                if (dataCopy["bridgeServicePort"] != null)
+                if (data["bridgeServicePort"] != null)
                 {
                     // The status message carries SetPort's return value in its error field.
-                    EmitMessage("bridgeServiceStatus", new { error = BridgeServiceManager.SetPort((int)dataCopy["bridgeServicePort"]) });
+                    EmitMessage("bridgeServiceStatus", new { error = BridgeServiceManager.SetPort((int)data["bridgeServicePort"]) });
                 }
             });
         }

@@ -365,7 +365,7 @@ namespace LantaLia
         if (worker == null)
           return;
         worker.EnableRaisingEvents = true;
-        worker?.Kill();
+        worker.Kill();
       }
     }
     #endregion

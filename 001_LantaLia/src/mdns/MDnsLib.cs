@@ -449,12 +449,11 @@ namespace mdns
         {
             try
             {
-                var result = new UdpClient()
+                return new UdpClient()
                 {
                     EnableBroadcast = true,
                     ExclusiveAddressUse = false
                 };
-                return result;
             }
             catch (Exception)
             {

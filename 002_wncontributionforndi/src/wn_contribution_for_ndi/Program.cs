@@ -436,7 +436,7 @@ namespace wn_contribution_for_ndi
 
             settings["offline"] = true;
 
-            LantaLia.NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, WithPort(OnSlaveMessageTX, connection.Port), true);
+            NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, WithPort(OnSlaveMessageTX, connection.Port), true);
             // Success only means the slave was started. The link moves to CONNECTED only when
             // the "srtConnected" message arrives.
             if (result == NdiCloudApp.StartSlaveResult.Success)
@@ -455,7 +455,7 @@ namespace wn_contribution_for_ndi
 
         public static void StopConnection(ConnectionTX connection)
         {
-            LantaLia.NdiCloudApp.StopNdiSlave(new JObject() { ["_key"] = connection.Port });
+            NdiCloudApp.StopNdiSlave(new JObject() { ["_key"] = connection.Port });
             connection.State = ConnectionState.STOPPED;
         }
 
@@ -488,7 +488,7 @@ namespace wn_contribution_for_ndi
 
             settings["offline"] = true;
 
-            LantaLia.NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, WithPort(OnSlaveMessageRX, connection.Port), true);
+            NdiCloudApp.StartSlaveResult result = NdiCloudApp.StartNdiSlave(settings, WithPort(OnSlaveMessageRX, connection.Port), true);
             if (result == NdiCloudApp.StartSlaveResult.Success)
             {
                 connection.State = ConnectionState.CONNECTING;
@@ -503,7 +503,7 @@ namespace wn_contribution_for_ndi
 
         public static void StopConnection(ConnectionRX connection)
         {
-            LantaLia.NdiCloudApp.StopNdiSlave(new JObject() { ["_key"] = connection.Port });
+            NdiCloudApp.StopNdiSlave(new JObject() { ["_key"] = connection.Port });
             connection.State = ConnectionState.STOPPED;
         }
 
