@@ -54,7 +54,7 @@ namespace LantaLia
                 set { _lastRouteTargets = value; }
             }
         }
-        public static bool isXS = SharedData.DaemonInfo.AppName == "meldefen_cloud_xs";
+        public static bool isXS = SharedData.DaemonInfo.AppName == SharedData.Constants.AppNameWNNDICloudXSd;
         [DllImport("libc", EntryPoint = "kill", SetLastError = true)]
         private static extern int sys_kill(int pid, int sig);
 

@@ -45,9 +45,9 @@ namespace wn_contribution_for_ndi
         static void Main(string[] args)
         {
             SharedData.DaemonInfo.AppKey = "YOUR_APP_KEY";
-            SharedData.DaemonInfo.Version = "1.0.13";
-            SharedData.DaemonInfo.AppName = "meldefen_connect";
-            SharedData.DaemonInfo.AppNamePretty = "MeldeFen Connect";
+            SharedData.DaemonInfo.Version = SharedData.Constants.VersionWNNDICloudd;
+            SharedData.DaemonInfo.AppName = SharedData.Constants.AppNameWNNDICloudd;
+            SharedData.DaemonInfo.AppNamePretty = SharedData.Constants.AppNamePrettyWNNDICloudd;
             new Program().Run(args);
         }
 
